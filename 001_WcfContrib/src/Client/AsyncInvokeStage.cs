@@ -1,0 +1,8 @@
+namespace WcfContrib.Client
+{
+    public enum AsyncInvokeStage
+    {
+        Begin,
+        End
+    }
+}

@@ -1,0 +1,9 @@
+namespace WcfContrib.Client
+{
+    public enum InvokeErrorAction
+    {
+        None,
+        Throw,
+        Suppress
+    }
+}

@@ -1,0 +1,8 @@
+namespace WcfContrib.Configuration
+{
+	using System.Configuration;
+
+	public class ServicesConfigurationElement : ConfigurationElement
+	{
+	}
+}
