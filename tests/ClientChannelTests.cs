@@ -134,6 +134,18 @@ namespace WcfContrib.Tests
         }
 
         [Fact]
+        public void BeginCallsAtOnceOnASessionChannelEachGetTheirOwnResult()
+        {
+            var client = new ClientChannel<ICalculatorClient> { EndpointName = "Calculator_Tcp" };
+            var results = new ChannelInvokeAsyncResult[5];
+            var done = new CountdownEvent(results.Length);
+            for (var i = 0; i < results.Length; i++)
+                client.Channel.BeginAdd(i, 100, ar => { results[(int)ar.AsyncState] = (ChannelInvokeAsyncResult)ar; done.Signal(); }, i);
+            Assert.True(done.Wait(20000));
+            Assert.Equal(new object[] { 100, 101, 102, 103, 104 }, results.Select(r => r.Result));
+        }
+
+        [Fact]
         public void AsyncMethodRunsItsBeginOperation()
         {
             var result = Await(cb => new CalculatorClient().AddAsync(1, 2, cb, null));

@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 
 namespace WcfContrib.Client
 {
@@ -55,7 +56,9 @@ namespace WcfContrib.Client
 
         protected override object CreateChannelCore(ChannelFactory factory)
         {
-            return ((ChannelFactory<TService>)factory).CreateChannel();
+            var channel = ((ChannelFactory<TService>)factory).CreateChannel();
+            // A session channel (net.tcp) takes one call at a time; see SessionChannelGate.
+            return factory.Endpoint.Binding.CanBuildChannelFactory<IDuplexSessionChannel>() ? SessionChannelGate.Wrap(typeof(TService), channel) : channel;
         }
 
         protected override ChannelFactory CreateChannelFactoryCore(string endpointName)
