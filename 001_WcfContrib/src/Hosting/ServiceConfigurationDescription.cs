@@ -116,8 +116,9 @@ namespace WcfContrib.Hosting
         {
             var host = new ServiceHost<T>(ports.Keys.Select(scheme => new Uri(GetBaseAddress(scheme, "localhost"))).ToArray());
             var contracts = typeof(T).GetInterfaces().Where(i => i.IsDefined(typeof(ServiceContractAttribute), true));
-            // Under Mono the endpoints on one listen address share one binding instance, so the
-            // net.tcp endpoints get one binding with all of their configurations.
+            // Mono refuses a second listener on a port in use, and endpoints that share a listen
+            // address must share one binding instance: the net.tcp endpoints listen on the tcp
+            // base address with one binding that has all of their configurations.
             var tcpConfiguration = endpoints.Where(e => e.Scheme == NetTcp).Aggregate(default(KnownEndpointConfiguration), (c, e) => c | e.Configuration);
             Binding tcpBinding = null;
             foreach (var contract in contracts)
@@ -129,14 +130,9 @@ namespace WcfContrib.Hosting
                     {
                         address = GetBaseAddress(setting.Scheme, Environment.MachineName) + address;
                     }
-                    var binding = setting.Scheme == NetTcp ? tcpBinding ?? (tcpBinding = setting.CreateBinding(tcpConfiguration)) : setting.CreateBinding(setting.Configuration);
-                    var endpoint = host.AddServiceEndpoint(contract, binding, address);
-                    if (setting.Scheme == NetTcp)
-                    {
-                        // One listener serves every net.tcp endpoint of the port: Mono refuses a
-                        // second listener on a port that is in use.
-                        endpoint.ListenUri = new Uri(GetBaseAddress(NetTcp, "localhost"));
-                    }
+                    var endpoint = setting.Scheme == NetTcp
+                        ? host.AddServiceEndpoint(contract, tcpBinding ?? (tcpBinding = setting.CreateBinding(tcpConfiguration)), address, new Uri(GetBaseAddress(NetTcp, "localhost")))
+                        : host.AddServiceEndpoint(contract, setting.CreateBinding(setting.Configuration), address);
                     if (setting.Behavior != null)
                     {
                         endpoint.Behaviors.Add(setting.Behavior);
