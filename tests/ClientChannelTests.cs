@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
@@ -49,6 +50,17 @@ namespace WcfContrib.Tests
         public CalculatorClient(ChannelManageOptions options) : base(options) { }
 
         public InvokeErrorAction ErrorAction { get; set; } = InvokeErrorAction.Throw;
+        public NetworkCredential CallCredentials { get; set; }
+
+        public int Add(int a, int b)
+        {
+            return InvokeChannel<int>(CallCredentials, MethodBase.GetCurrentMethod(), a, b);
+        }
+
+        public IAsyncResult Invoke(string operation, AsyncCallback callback, params object[] parameters)
+        {
+            return InvokeAsync(operation, callback, null, parameters);
+        }
 
         public IAsyncResult AddAsync(int a, int b, AsyncCallback callback, object asyncState)
         {
@@ -184,6 +196,14 @@ namespace WcfContrib.Tests
         }
 
         [Fact]
+        public void FailedBeginCallsTheCallbackOnce()
+        {
+            var results = new List<ChannelInvokeAsyncResult>();
+            new CalculatorClient().Invoke("Add", ar => results.Add((ChannelInvokeAsyncResult)ar), 1, "two");
+            Assert.Equal(AsyncInvokeStage.Begin, Assert.Single(results).Stage);
+        }
+
+        [Fact]
         public void ThrowInlineFaultExceptionsUnwrapsAnExceptionDetail()
         {
             var client = new CalculatorClient();
@@ -217,6 +237,16 @@ namespace WcfContrib.Tests
             RecordingHandlerAttribute.Seen<IClientChannel>(renewing).Single().Close();
             Assert.Equal(4, renewing.Channel.Add(2, 2));
             Assert.Equal(2, RecordingHandlerAttribute.Seen<IClientChannel>(renewing).Count);
+        }
+
+        [Fact]
+        public void NewCredentialsGetAFactoryOfTheirOwn()
+        {
+            var client = new CalculatorClient();
+            client.Add(1, 1);
+            client.CallCredentials = new NetworkCredential("user", "secret");
+            Assert.Equal(2, client.Add(1, 1));
+            Assert.Same(client.CallCredentials, RecordingHandlerAttribute.Seen<ChannelFactory>(client).Last().Credentials.Windows.ClientCredential);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
@@ -117,7 +118,7 @@ namespace WcfContrib.Client
         /// There is one entry per contract type, shared by every ClientChannel of that contract and
         /// never removed.
         /// </summary>
-        private static Dictionary<Type, ContractRuntimeDescription> contractRuntimeStore = new Dictionary<Type, ContractRuntimeDescription>();
+        private static ConcurrentDictionary<Type, ContractRuntimeDescription> contractRuntimeStore = new ConcurrentDictionary<Type, ContractRuntimeDescription>();
         private Type clientChannelType;
         private object channel;
         private bool hasAddress;
@@ -326,7 +327,7 @@ namespace WcfContrib.Client
                     {
                         if (!contractRuntimeStore.TryGetValue(contractType, out runtimeDesc))
                         {
-                            contractRuntimeStore.Add(contractType, description);
+                            contractRuntimeStore.TryAdd(contractType, description);
                             runtimeDesc = description;
                         }
                     }
@@ -391,7 +392,7 @@ namespace WcfContrib.Client
                 // Each interface in the list is loaded into the contract description.
                 // OnLoadComplete must run only after all of them are loaded.
                 runtimeDesc.ContractDescription.LoadContract(type);
-                var behaviors = contractType.GetCustomAttributes(true)
+                var behaviors = type.GetCustomAttributes(true)
                     .Where(o => o is IClientEndpointBehavior)
                     .OfType<IClientEndpointBehavior>();
                 runtimeDesc.EndpointBehaviors.AddRange(behaviors);
@@ -436,7 +437,7 @@ namespace WcfContrib.Client
                     if (!clientMethods.TryGetValue(clientChannelMethod, out methodKey))
                     {
                         methodKey = GetMethodKey(clientChannelMethod, asyncPattern, manipulateAsyncKey);
-                        clientMethods.Add(clientChannelMethod, methodKey);
+                        clientMethods.TryAdd(clientChannelMethod, methodKey);
                     }
                 }
             }
@@ -562,7 +563,7 @@ namespace WcfContrib.Client
             else if (credentialsChanged)
             {
                 mode = ChannelContextMode.Dedicated;
-                channel = provider.GetChannel(CreateChannelFactory(credentials, true), mode, out channelCreated);
+                channel = provider.GetChannel(CreateChannelFactory(credentials, false), mode, out channelCreated);
             }
             else
             {
@@ -798,7 +799,7 @@ namespace WcfContrib.Client
 
         private InvokeErrorAction HandleInvokeException(AsyncInvocationParams asyncParams, AsyncInvokeStage stage, Exception exception, ContractMethod method, MethodBase actualMethod, bool throwInlineFaultExceptions, object[] parameters)
         {
-            return HandleInvokeException(true, asyncParams, stage, exception, method, method.Method, throwInlineFaultExceptions, parameters);
+            return HandleInvokeException(true, asyncParams, stage, exception, method, actualMethod, throwInlineFaultExceptions, parameters);
         }
 
         private InvokeErrorAction HandleInvokeException(bool isAsync, AsyncInvocationParams asyncParams, AsyncInvokeStage stage, Exception exception, ContractMethod method, MethodBase actualMethod, bool throwInlineFaultExceptions, object[] parameters)
@@ -1206,8 +1207,8 @@ namespace WcfContrib.Client
                 // asyncParams is still null if the failure happened before a channel was obtained.
                 // In that case HandleInvokeException throws to the caller instead of reporting
                 // through the callback.
-                clientChannel.HandleInvokeException(asyncParams, AsyncInvokeStage.Begin, exception, method, throwInlineFaultExceptions, parameters);
-                if (callback != null)
+                var errorAction = clientChannel.HandleInvokeException(asyncParams, AsyncInvokeStage.Begin, exception, method, throwInlineFaultExceptions, parameters);
+                if (callback != null && errorAction != InvokeErrorAction.Throw)
                 {
                     callback(new ChannelInvokeAsyncResult(invocationResult, asyncState));
                 }
@@ -1292,8 +1293,8 @@ namespace WcfContrib.Client
             {
                 // As in InvokeChannelAsyncStatic, a null asyncParams makes HandleInvokeException
                 // throw to the caller.
-                clientChannel.HandleInvokeException(asyncParams, AsyncInvokeStage.Begin, exception, method, throwInlineFaultExceptions, parameters);
-                if (callback != null)
+                var errorAction = clientChannel.HandleInvokeException(asyncParams, AsyncInvokeStage.Begin, exception, method, throwInlineFaultExceptions, parameters);
+                if (callback != null && errorAction != InvokeErrorAction.Throw)
                 {
                     callback(new ChannelInvokeAsyncResult(invocationResult, asyncState));
                 }
@@ -1354,7 +1355,7 @@ namespace WcfContrib.Client
 
             if (isError)
             {
-                exceptionIsHandled = async.ClientChannel.HandleInvokeException(async, AsyncInvokeStage.End, exception, async.Method, methodInfo, async.ThrowInlineFaultExceptions, parameters) == InvokeErrorAction.Suppress;
+                exceptionIsHandled &= async.ClientChannel.HandleInvokeException(async, AsyncInvokeStage.End, exception, async.Method, methodInfo, async.ThrowInlineFaultExceptions, parameters) == InvokeErrorAction.Suppress;
             }
             else
             {
@@ -1535,14 +1536,14 @@ namespace WcfContrib.Client
             /// <summary>
             /// Cache from client MethodBase to method key, filled under its own lock.
             /// </summary>
-            internal Dictionary<MethodBase, string> ClientMethods { get; private set; }
+            internal ConcurrentDictionary<MethodBase, string> ClientMethods { get; private set; }
             internal List<IClientEndpointBehavior> EndpointBehaviors { get; private set; }
 
             internal ContractRuntimeDescription(Type contractType)
             {
                 this.ContractType = contractType;
                 this.ContractMethods = new Dictionary<string, ContractMethod>();
-                this.ClientMethods = new Dictionary<MethodBase, string>();
+                this.ClientMethods = new ConcurrentDictionary<MethodBase, string>();
                 this.ContractDescription = new ClientContractDescription(contractType);
                 this.EndpointBehaviors = new List<IClientEndpointBehavior>();
             }

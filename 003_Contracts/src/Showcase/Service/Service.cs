@@ -1,6 +1,7 @@
 using Contracts;
 using System;
 using System.ServiceModel;
+using System.Threading;
 
 namespace Showcase.Service
 {
@@ -17,7 +18,7 @@ namespace Showcase.Service
       Console.ForegroundColor = ConsoleColor.White;
       Console.WriteLine("Service: GetFoo() [call count: " + counter + "]");
       // The first call stamps 0, the next 1; an empty or null array throws here.
-      foos[0].Id = counter++;
+      foos[0].Id = Interlocked.Increment(ref counter) - 1;
       return foos[0];
     }
   }

@@ -39,7 +39,7 @@ namespace WcfContrib.Showcase.Client
             }
 
             // Runs only after Enter; an exception thrown before this point skips the dispose.
-            ClientChannel<IService>.Instance.Dispose();
+            ClientChannel<MyServiceClient, IService>.Instance.Dispose();
         }
         static void TestClientCall()
         {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Description;
+using System.Threading;
 using WcfContrib.Extensions;
 using WcfContrib.Hosting;
 using Contracts;
@@ -56,11 +57,11 @@ namespace WcfContrib.Test.Services
         public Foo GetFoo1()
         {
             Helpers.WriteLine(ConsoleColor.Cyan, "Service: GetFoo1()");
-            // Not atomic; concurrent calls can read the same value and return equal ids.
-            idCounter++;
+            // Atomic, so concurrent calls each get an id of their own.
+            var id = Interlocked.Increment(ref idCounter);
             return new Foo
             {
-                Id = idCounter,
+                Id = id,
                 Name = "Foo 1",
             };
         }
