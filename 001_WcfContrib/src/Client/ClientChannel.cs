@@ -120,7 +120,6 @@ namespace WcfContrib.Client
         /// </summary>
         private static ConcurrentDictionary<Type, ContractRuntimeDescription> contractRuntimeStore = new ConcurrentDictionary<Type, ContractRuntimeDescription>();
         private Type clientChannelType;
-        private object channel;
         private bool hasAddress;
         private bool addressExternalSet;
         private Type contractType;
@@ -340,7 +339,6 @@ namespace WcfContrib.Client
         {
             ContractRuntimeDescription runtimeDesc = new ContractRuntimeDescription(contractType);
             var contractMethods = runtimeDesc.ContractMethods;
-            var clientMethods = runtimeDesc.ClientMethods;
 
             // Get all the methods and all the base interfaces' methods
             // Loading up *all* the methods, including standard inherited ones because that is how
@@ -415,10 +413,9 @@ namespace WcfContrib.Client
                 return key;
 
             //method parameters overloading support
-            ParameterInfo[] parameters = methodParameters;
-            if (asyncPattern || parameters.Length <= 0) return key;
+            if (methodParameters.Length <= 0) return key;
 
-            string typeKey = parameters.Select(p => p.ParameterType.FullName).Aggregate((p1, p2) => string.Format("{0}**{1}", p1, p2));
+            string typeKey = methodParameters.Select(p => p.ParameterType.FullName).Aggregate((p1, p2) => string.Format("{0}**{1}", p1, p2));
             return string.Format("{0}&&{1}", key, typeKey);
         }
 
@@ -690,7 +687,7 @@ namespace WcfContrib.Client
             ChannelFactory result = null;
             var endpointName = GetEndpointName();
 
-            var hasCreds = !(credentials == null);
+            var hasCreds = credentials != null;
             if (cachedOption && this.cacheChannelFactory)
             {
                 result = GetCachedChannelFactory(endpointName, this.address, addressExternalSet, credentials, hasCreds);
@@ -939,7 +936,7 @@ namespace WcfContrib.Client
                 {
                     // Each invoker overwrites result. The first one to report stopProcessBefore
                     // ends the loop, and the real call is skipped.
-                    result = invoker.ProvideResult(this, context, (correlationState), out stopProcessBefore);
+                    result = invoker.ProvideResult(this, context, correlationState, out stopProcessBefore);
                 }
                 catch (Exception ex)
                 {
