@@ -6,7 +6,6 @@ namespace Contracts
 	[ServiceContract]
 	internal interface IService
 	{
-		// Methods
 		[OperationContract]
 		void Do(Foo foo);
 

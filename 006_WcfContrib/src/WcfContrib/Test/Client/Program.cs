@@ -11,7 +11,6 @@ namespace WcfContrib.Test.Client
 
 	internal class Program
 	{
-		// Methods
 		private static void Main(string[] args)
 		{
 			// Registered before any call so that exceptions escaping the worker threads started by
@@ -20,7 +19,7 @@ namespace WcfContrib.Test.Client
 
 			ClientChannel<IService>.LoadRuntime();
 
-			var clientChannel = new MyClient((ChannelManageOptions.CanReturnFastDefault | ChannelManageOptions.CanRemoveBadChannel));
+			var clientChannel = new MyClient(ChannelManageOptions.CanReturnFastDefault | ChannelManageOptions.CanRemoveBadChannel);
 
 			// With repeat set to 1 the call runs inline; raising it switches to parallel calls on
 			// a shared channel.
@@ -82,8 +81,6 @@ namespace WcfContrib.Test.Client
 			try
 			{
 				// example of how to use async operations
-				IAsyncResult asyncResult = null;
-
 				var result = new Foo()
 				{
 					Id = 1,
@@ -92,9 +89,9 @@ namespace WcfContrib.Test.Client
 
 				// Each Begin call returns at once; the callbacks may run on other threads after
 				// the synchronous GetFoo1 below, so console output can interleave.
-				asyncResult = channel.Channel.BeginGetFoo1(OnOperationComplete, null);
-				asyncResult = channel.Channel.BeginGetFoo2(result.Id, OnOperationComplete, null);
-				asyncResult = channel.Channel.BeginGetFoo2(result.Id, OnOperationComplete, null);
+				channel.Channel.BeginGetFoo1(OnOperationComplete, null);
+				channel.Channel.BeginGetFoo2(result.Id, OnOperationComplete, null);
+				channel.Channel.BeginGetFoo2(result.Id, OnOperationComplete, null);
 				channel.Channel.BeginDo(result, OnOperationComplete, null);
 				channel.Channel.BeginDo(result, OnOperationComplete, null);
 				result = channel.Channel.GetFoo1();
@@ -128,9 +125,9 @@ namespace WcfContrib.Test.Client
 		{
 			// AsyncState must carry the IService channel itself, because it is both used to end
 			// the call and closed afterwards.
-			var callback = result.AsyncState as IService;
+			var channel = result.AsyncState as IService;
 
-			var returnResult = callback.EndGetFoo1(result);
+			var returnResult = channel.EndGetFoo1(result);
 
 			Helpers.WriteLine(ConsoleColor.White, "OnBuiltInAsyncComplete: Foo Id - {0}", returnResult.Id);
 
@@ -138,11 +135,11 @@ namespace WcfContrib.Test.Client
 			// shutdown.
 			try
 			{
-				((ICommunicationObject)callback).Close();
+				((ICommunicationObject)channel).Close();
 			}
 			catch (Exception)
 			{
-				((ICommunicationObject)callback).Abort();
+				((ICommunicationObject)channel).Abort();
 			}
 		}
 
@@ -166,8 +163,8 @@ namespace WcfContrib.Test.Client
 		private static IService GetChannel()
 		{
 			// "ServiceNetTcpEP" must name a client endpoint in the configuration file.
-			var service = new System.ServiceModel.ChannelFactory<IService>("ServiceNetTcpEP");
-			return service.CreateChannel();
+			var factory = new System.ServiceModel.ChannelFactory<IService>("ServiceNetTcpEP");
+			return factory.CreateChannel();
 		}
 
 		private static void CloseChannel(IService channel)
@@ -178,7 +175,6 @@ namespace WcfContrib.Test.Client
 
 	internal class MyClient : ClientChannel<MyClient, IService>
 	{
-		// Methods
 		public MyClient(ChannelManageOptions managementOption) : base(managementOption) { }
 
 		public MyClient() { }
