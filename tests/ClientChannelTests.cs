@@ -43,7 +43,7 @@ namespace WcfContrib.Tests
         }
     }
 
-    /// <summary>Written as 006's MyClient writes its client.</summary>
+    /// <summary>Written as WcfContrib.Test.Client's MyClient writes its client.</summary>
     public class CalculatorClient : ClientChannel<CalculatorClient, ICalculatorClient>
     {
         public CalculatorClient() { }

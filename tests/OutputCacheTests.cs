@@ -9,7 +9,7 @@ using Xunit;
 
 namespace WcfContrib.Tests
 {
-    /// <summary>Equal by Id alone, as 002's Foo.</summary>
+    /// <summary>Equal by Id alone, as Showcase.Client's Foo.</summary>
     [DataContract]
     public class Item
     {

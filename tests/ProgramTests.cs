@@ -74,12 +74,12 @@ namespace WcfContrib.Tests
     public class ProgramTests
     {
         [Fact]
-        public void ShowcasePair002And003AnswersRepeatsFromTheOutputCache()
+        public void ShowcasePairAnswersRepeatsFromTheOutputCache()
         {
-            using (var service = new ProgramRun("003_Contracts", "Showcase.Service"))
+            using (var service = new ProgramRun("Showcase.Service", "Showcase.Service"))
             {
                 service.WaitFor("Service is up");
-                using (var client = new ProgramRun("002_Contracts", "Showcase.Client", terminal: true))
+                using (var client = new ProgramRun("Showcase.Client", "Showcase.Client", terminal: true))
                 {
                     client.WaitFor("Press any key");
                     client.Send("ab");
@@ -97,12 +97,12 @@ namespace WcfContrib.Tests
         }
 
         [Fact]
-        public void ShowcasePair004And005CallsDoAndReportsServiceErrors()
+        public void WcfContribShowcasePairCallsDoAndReportsServiceErrors()
         {
-            using (var service = new ProgramRun("005_WcfContrib", "WcfContrib.Showcase.Service"))
+            using (var service = new ProgramRun("WcfContrib.Showcase.Service", "WcfContrib.Showcase.Service"))
             {
                 service.WaitFor("http://localhost:2052/MyService/");
-                using (var client = new ProgramRun("004_WcfContrib", "WcfContrib.Showcase.Client", terminal: true))
+                using (var client = new ProgramRun("WcfContrib.Showcase.Client", "WcfContrib.Showcase.Client", terminal: true))
                 {
                     client.WaitFor("Press any key");
                     client.Send("a");
@@ -130,13 +130,13 @@ namespace WcfContrib.Tests
         }
 
         [Fact]
-        public void TestPair006And007MakesAsyncCallsOnOneSession()
+        public void TestPairMakesAsyncCallsOnOneSession()
         {
-            using (var service = new ProgramRun("007_Contracts", "WcfContrib.Test.Services"))
+            using (var service = new ProgramRun("WcfContrib.Test.Services", "WcfContrib.Test.Services"))
             {
                 service.WaitFor("Service is up");
                 service.WaitFor("Endpoint: Address - urn:");
-                using (var client = new ProgramRun("006_WcfContrib", "WcfContrib.Test.Client", terminal: true))
+                using (var client = new ProgramRun("WcfContrib.Test.Client", "WcfContrib.Test.Client", terminal: true))
                 {
                     client.WaitFor("Press any key");
                     client.Send("a");
