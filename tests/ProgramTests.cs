@@ -16,10 +16,11 @@ namespace WcfContrib.Tests
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();
 
-        public ProgramRun(string folder, string assembly, bool terminal = false)
+        /// <param name="assembly">The program's assembly, which is also the name of its folder.</param>
+        public ProgramRun(string assembly, bool terminal = false)
         {
-            // tests/bin/{Configuration}/net48 -> {folder}/bin/{Configuration}/net48
-            var exe = Path.Combine(TestDirectory.Parent.Parent.Parent.Parent.FullName, folder, "bin", TestDirectory.Parent.Name, "net48", assembly + ".exe");
+            // tests/bin/{Configuration}/net48 -> {assembly}/bin/{Configuration}/net48
+            var exe = Path.Combine(TestDirectory.Parent.Parent.Parent.Parent.FullName, assembly, "bin", TestDirectory.Parent.Name, "net48", assembly + ".exe");
             var start = terminal ? new ProcessStartInfo("script", "-qfec \"mono " + exe + "\" /dev/null") : new ProcessStartInfo("mono", exe);
             start.UseShellExecute = false;
             start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
@@ -76,10 +77,10 @@ namespace WcfContrib.Tests
         [Fact]
         public void ShowcasePairAnswersRepeatsFromTheOutputCache()
         {
-            using (var service = new ProgramRun("Showcase.Service", "Showcase.Service"))
+            using (var service = new ProgramRun("Showcase.Service"))
             {
                 service.WaitFor("Service is up");
-                using (var client = new ProgramRun("Showcase.Client", "Showcase.Client", terminal: true))
+                using (var client = new ProgramRun("Showcase.Client", terminal: true))
                 {
                     client.WaitFor("Press any key");
                     client.Send("ab");
@@ -99,10 +100,10 @@ namespace WcfContrib.Tests
         [Fact]
         public void WcfContribShowcasePairCallsDoAndReportsServiceErrors()
         {
-            using (var service = new ProgramRun("WcfContrib.Showcase.Service", "WcfContrib.Showcase.Service"))
+            using (var service = new ProgramRun("WcfContrib.Showcase.Service"))
             {
                 service.WaitFor("http://localhost:2052/MyService/");
-                using (var client = new ProgramRun("WcfContrib.Showcase.Client", "WcfContrib.Showcase.Client", terminal: true))
+                using (var client = new ProgramRun("WcfContrib.Showcase.Client", terminal: true))
                 {
                     client.WaitFor("Press any key");
                     client.Send("a");
@@ -132,11 +133,11 @@ namespace WcfContrib.Tests
         [Fact]
         public void TestPairMakesAsyncCallsOnOneSession()
         {
-            using (var service = new ProgramRun("WcfContrib.Test.Services", "WcfContrib.Test.Services"))
+            using (var service = new ProgramRun("WcfContrib.Test.Services"))
             {
                 service.WaitFor("Service is up");
                 service.WaitFor("Endpoint: Address - urn:");
-                using (var client = new ProgramRun("WcfContrib.Test.Client", "WcfContrib.Test.Client", terminal: true))
+                using (var client = new ProgramRun("WcfContrib.Test.Client", terminal: true))
                 {
                     client.WaitFor("Press any key");
                     client.Send("a");
